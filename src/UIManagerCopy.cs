@@ -49,7 +49,7 @@ public class UIManagerCopy : MonoBehaviour
     string[] photos;
 
     public GameObject slidePrefab;
-    private int mainIndex;
+    private int mainIndex = -1;
     private int spriteCount;
 
     List<GameObject> slides = new List<GameObject>();
@@ -115,8 +115,8 @@ public class UIManagerCopy : MonoBehaviour
     public Image playPauseButtonImage;
 
     /// <summary>
-    /// Only advances when a later sprite is already loaded. It also starts the download one past x
-    /// so the next photo is fetched in advance.
+    /// Only advances when a later sprite is already loaded. It moves x on, as OldNext does, and
+    /// starts the download one past it so the next photo is fetched in advance.
     /// </summary>
     public void Next()
     {
@@ -127,6 +127,8 @@ public class UIManagerCopy : MonoBehaviour
             
             moving = true;
 
+            previousX = x;
+            x++;
             DownloadNextPhoto(x + 1);
 
             mainIndex++;
@@ -831,8 +833,7 @@ public class UIManagerCopy : MonoBehaviour
             float lon = float.Parse(dict["long"].ToString());//LONG
 
             latLonList.Add(new Vector2(lat, lon));
-            // The marker uses x + 1 into latLonList, not i, so the list must already hold at least
-            // x + 2 entries.
+            // x + 1 is the entry being fetched, so latLonList[x + 1] is its place.
             AddMarker(latLonList[x + 1]);
             // The previousX field starts at -2, so previousX + 1 is -1 on the first call, and no
             // line is drawn until there is a previous point.

@@ -1,4 +1,7 @@
+using System.Text.Json;
+using Firebase;
 using UnityEngine;
+using WPM;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -6,6 +9,25 @@ using Xunit;
 /// <summary>The jobs, run through the scene that the start builds.</summary>
 public class JobTests
 {
+    static List<(string name, float lat, float lon)> List(string folder, string key) =>
+        JsonDocument.Parse(File.ReadAllText(Path.Join(folder, "database.json"))).RootElement.GetProperty(key).EnumerateObject()
+            .Select(e => (e.Value.GetProperty("name").GetString(), e.Value.GetProperty("lat").GetSingle(), e.Value.GetProperty("long").GetSingle())).ToList();
+
+    /// <summary>The names that come into view, in turn, over that many seconds.</summary>
+    static List<string> Shown(float seconds)
+    {
+        var shown = new List<string>();
+        for (float t = 0; t < seconds; t += Player.frameTime)
+        {
+            Player.Wait(Player.frameTime);
+            if (Host.ui.imageNameText.text is string text && text != shown.LastOrDefault())
+                shown.Add(text);
+        }
+        return shown;
+    }
+
+    static string Text => Host.ui.imageNameText.text;
+
     [Fact]
     public void OpeningCameraMoveReachesItsEndIn25Seconds()
     {
@@ -14,5 +36,99 @@ public class JobTests
         Assert.InRange(Camera.main.transform.position.z, -1000 + 1, -650 - 1);
         Player.Wait(13);
         Assert.Equal(new Vector3(1, 1, -650), Camera.main.transform.position);
+    }
+
+    [Fact]
+    public void SlideshowShowsEachEntryInTurnWithItsMarkerLineAndFlight()
+    {
+        Host.Start(online: true);
+        Host.Press("StartWithoutIntro");
+        var shown = Shown(20);
+        var list = Enumerable.Range(0, 6).Select(n => List(Host.data, "sorted" + n))
+            .First(l => l.Take(shown.Count).Select(e => e.name.Split("*&*")[0]).SequenceEqual(shown));
+        Assert.Equal(3, shown.Count);
+        // The photo after the one in view is already fetched, with its marker, line and flight.
+        var places = list.Take(4).Select(e => Conversion.GetSpherePointFromLatLon(e.lat, e.lon, 0)).ToList();
+        Assert.Equal(places, Host.globe.markers.Select(m => m.transform.localPosition));
+        Assert.Equal(list.Take(4).Select(e => new Vector2(e.lat, e.lon)).Zip(list.Skip(1).Take(3).Select(e => new Vector2(e.lat, e.lon))),
+            Host.globe.lines.Select(l => (l.start, l.end)));
+        Assert.Equal(new Vector2(list[3].lat, list[3].lon), Host.globe.lookingAt);
+    }
+
+    [Fact]
+    public void SlideshowOfflineOnlySaysNoInternet()
+    {
+        var log = new StringWriter();
+        Console.SetError(log);
+        Host.Start(online: false);
+        Host.Press("StartWithoutIntro");
+        Player.Wait(10);
+        Assert.Contains("no internet!", log.ToString());
+        Assert.Null(Text);
+        Assert.Empty(Host.globe.markers);
+    }
+
+    [Fact]
+    public void NextAndPreviousMoveTheFocusOneSlide()
+    {
+        Host.Start(online: true);
+        Host.Press("StartWithoutIntro");
+        var shown = Shown(11);
+        Host.Press("PlayPause");
+        Host.Press("Previoius");
+        Assert.Equal(shown[0], Text);
+        Player.Wait(1);
+        Host.Press("Previoius");
+        Assert.Equal(shown[0], Text);
+        Host.Press("Next");
+        Assert.Equal(shown[1], Text);
+    }
+
+    [Fact]
+    public void SpeedSetsTheSecondsBeforeTheNextAdvance()
+    {
+        Host.Start(online: true);
+        Host.Press("Speed", 2);
+        Assert.Equal("2 Sec Per Image", Host.ui.speedText.text);
+        Host.Press("StartWithoutIntro");
+        Assert.Equal(2, Shown(5).Count);
+    }
+
+    [Fact]
+    public void PlayPauseHoldsAndResumesTheShow()
+    {
+        Host.Start(online: true);
+        Host.Press("StartWithoutIntro");
+        Player.Wait(6);
+        var held = Text;
+        Host.Press("PlayPause");
+        Assert.Equal("play", Host.ui.playPauseButtonImage.sprite.name);
+        Player.Wait(15);
+        Assert.Equal(held, Text);
+        Host.Press("PlayPause");
+        Assert.Equal("pause", Host.ui.playPauseButtonImage.sprite.name);
+        Player.Wait(1);
+        Assert.NotEqual(held, Text);
+    }
+
+    [Fact]
+    public void ShowEndsOnTheLastEntryOfAShortList()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var entries = List(Host.data, "sorted0").Take(3).ToList();
+        var list = string.Join(",", entries.Select((e, i) => $"\"p{i}\":{{\"lat\":{e.lat},\"long\":{e.lon},\"name\":\"{e.name}\"}}"));
+        File.WriteAllText(Path.Join(folder, "database.json"), "{" + string.Join(",", Enumerable.Range(0, 6).Select(n => $"\"sorted{n}\":{{{list}}}")) + "}");
+        Directory.CreateDirectory(Path.Join(folder, "storage"));
+        foreach (var e in entries)
+            File.Copy(Path.Join(Host.data, "storage", e.name + ".jpg"), Path.Join(folder, "storage", e.name + ".jpg"));
+        Host.Start(online: true);
+        FirebaseApp.dataFolder = folder;
+        Host.Press("StartWithoutIntro");
+        Player.Wait(30);
+        Host.Press("Next");
+        Player.Wait(10);
+        Assert.Equal(entries[2].name.Split("*&*")[0], Text);
+        Assert.Equal(3, Host.globe.markers.Count);
+        Assert.Equal(2, Host.globe.lines.Count);
     }
 }
