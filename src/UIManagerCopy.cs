@@ -116,7 +116,8 @@ public class UIManagerCopy : MonoBehaviour
 
     /// <summary>
     /// Only advances when a later sprite is already loaded. It moves x on, as OldNext does, and
-    /// starts the download one past it so the next photo is fetched in advance.
+    /// starts the download one past it so the next photo is fetched in advance. Offline, it only
+    /// waits for the next advance.
     /// </summary>
     public void Next()
     {
@@ -129,7 +130,10 @@ public class UIManagerCopy : MonoBehaviour
 
             previousX = x;
             x++;
-            DownloadNextPhoto(x + 1);
+            if (internet)
+                DownloadNextPhoto(x + 1);
+            else
+                StartCoroutine(NextPhotoNoInternet());
 
             mainIndex++;
             MoveSlides();
@@ -218,7 +222,8 @@ public class UIManagerCopy : MonoBehaviour
 
     public void StartPath()
     {
-        DownloadNextPhoto(0);
+        if (internet)
+            DownloadNextPhoto(0);
         Camera.main.transform.DOMove(Vector3.one, 9f);
         StartCoroutine(DeleteImages());
     }
@@ -254,7 +259,7 @@ public class UIManagerCopy : MonoBehaviour
             //make sprites out of the test footage and cycle through
             for (int i = 0; i < testSprites.Length; i++)
             {
-                sprites.Add(testSprites[i]);
+                AddSprite(testSprites[i]);
             }
             Next();
             return;

@@ -131,4 +131,29 @@ public class JobTests
         Assert.Equal(3, Host.globe.markers.Count);
         Assert.Equal(2, Host.globe.lines.Count);
     }
+
+    [Fact]
+    public void IntroFliesOut48PhotosToDistinctCellsAndHidesThemAfterTheMove()
+    {
+        Host.Start(online: true);
+        Host.Press("StartWithIntro");
+        Player.Wait(44);
+        var images = GameObject.FindGameObjectsWithTag("img").Select(o => o.GetComponent<OrbitImage>()).ToList();
+        Assert.Equal(48, images.Select(i => i.endPos).Distinct().Count());
+        Assert.DoesNotContain(new Vector3(0, 0, 210), images.Select(i => i.endPos));
+        Assert.All(images, i => Assert.Equal(i.endPos, i.transform.localPosition));
+        Player.Wait(1.5f);
+        Assert.Single(Host.globe.markers);
+        Assert.Equal(48, GameObject.FindGameObjectsWithTag("img").Length);
+        Player.Wait(7);
+        Assert.Empty(GameObject.FindGameObjectsWithTag("img"));
+    }
+
+    [Fact]
+    public void OfflineIntroShowsTheTestSpritesInTurn()
+    {
+        Host.Start(online: false);
+        Host.Press("StartWithIntro");
+        Assert.Equal(new[] { "Test 1", "Test 2", "Test 3" }, Shown(65));
+    }
 }
