@@ -97,6 +97,7 @@ public static class Host
 
         ui = manager.AddComponent<UIManagerCopy>();
         ui.canvas = canvas;
+        ui.locationsUrl = new Uri(Path.Join(data, "RandomResources/ROAS_PATH.txt")).AbsoluteUri;
         ui.testSprites = new[] { Blank("Test 1*&*a"), Blank("Test 2*&*b"), Blank("Test 3*&*c") };
         ui.squareSprite = Blank("square");
         ui.markerSprite = Blank("marker");

@@ -302,6 +302,8 @@ public class UIManagerCopy : MonoBehaviour
             });
     }
 
+    public string locationsUrl = "https://files.example/RandomResources/ROAS_PATH.txt";
+
     public void Browse()
     {
         imageNameText.text = "LOADING IMAGE LOCATION DATA...";
@@ -317,7 +319,7 @@ public class UIManagerCopy : MonoBehaviour
     /// </summary>
     IEnumerator GetText()
     {
-        UnityWebRequest www = new UnityWebRequest("https://files.example/RandomResources/ROAS_PATH.txt");
+        UnityWebRequest www = new UnityWebRequest(locationsUrl);
         www.downloadHandler = new DownloadHandlerBuffer();
         yield return www.SendWebRequest();
 

@@ -156,4 +156,32 @@ public class JobTests
         Host.Press("StartWithIntro");
         Assert.Equal(new[] { "Test 1", "Test 2", "Test 3" }, Shown(65));
     }
+
+    [Fact]
+    public void BrowseMarksEveryPlaceOfTheListAndFliesToTheFirst()
+    {
+        Host.Start(online: true);
+        Host.Press("Browse");
+        Player.Wait(1);
+        var lines = File.ReadAllLines(Path.Join(Host.data, "RandomResources/ROAS_PATH.txt"));
+        var places = lines.Select(l => l.Split("|!|").Select(float.Parse).ToArray()).Select(p => new Vector2(p[1], p[0])).ToList();
+        Assert.Equal($"BROWSING {lines.Length} LOCATIONS", Text);
+        Assert.Equal(places.Select(p => Conversion.GetSpherePointFromLatLon(p.x, p.y, 0)), Host.globe.markers.Select(m => m.transform.localPosition));
+        Assert.Equal(places[0], Host.globe.lookingAt);
+        Assert.Equal(lines, File.ReadAllLines(Path.Join(Application.persistentDataPath, "photos.txt")));
+    }
+
+    [Fact]
+    public void BrowseWithoutAListLogsTheErrorAndMarksNothing()
+    {
+        var log = new StringWriter();
+        Console.SetError(log);
+        Host.Start(online: true);
+        Host.ui.locationsUrl = new Uri(Path.Join(Host.data, "missing.txt")).AbsoluteUri;
+        Host.Press("Browse");
+        Player.Wait(1);
+        Assert.Contains("missing.txt", log.ToString());
+        Assert.Equal("LOADING IMAGE LOCATION DATA...", Text);
+        Assert.Empty(Host.globe.markers);
+    }
 }
