@@ -8,6 +8,7 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Networking;
+using UnityEngine.SceneManagement;
 using Firebase;
 using Firebase.Database;
 using Firebase.Storage;
@@ -390,6 +391,7 @@ public class UIManagerCopy : MonoBehaviour
 
     public void ResetApp()
     {
+        SceneManager.LoadScene(0);
     }
 
     public void StartWithoutIntro()
@@ -774,7 +776,7 @@ public class UIManagerCopy : MonoBehaviour
         /// ============= +FADING BACKGROUND +==========================
         StartCoroutine(FadeIn(r0.GetComponent<Image>(), 1f));
         // On the very first advance there is no earlier image to fade out.
-        if (x > 0)
+        if (x >= 0)
         {
             StartCoroutine(FadeOut(r1.GetComponent<Image>(), 1f));
         }

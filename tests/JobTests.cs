@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Firebase;
 using UnityEngine;
+using UnityEngine.UI;
 using WPM;
 using Xunit;
 
@@ -183,5 +184,50 @@ public class JobTests
         Assert.Contains("missing.txt", log.ToString());
         Assert.Equal("LOADING IMAGE LOCATION DATA...", Text);
         Assert.Empty(Host.globe.markers);
+    }
+
+    [Fact]
+    public void MenuOpensAndCloses()
+    {
+        Host.Start(online: true);
+        Host.Press("MenuButton");
+        Player.Wait(1);
+        Assert.Equal(new Vector2(100, 190), Host.ui.menu.sizeDelta);
+        Host.Press("MenuButton");
+        Player.Wait(1);
+        Assert.Equal(Vector2.zero, Host.ui.menu.sizeDelta);
+    }
+
+    [Fact]
+    public void OldCarouselFadesOutTheOutgoingImageAndWrapsBack()
+    {
+        Host.Start(online: false);
+        Host.Press("StartWithIntro");
+        Player.Wait(1);
+        var outgoing = Host.ui.transform.GetChild(1).GetComponent<Image>();
+        Host.Press("OldNext");
+        Assert.Equal("Test 2", Text);
+        Player.Wait(1.1f);
+        Assert.Equal(0, outgoing.color.a);
+        Host.Press("OldPrevious");
+        Assert.Equal("Test 1", Text);
+        Player.Wait(1.1f);
+        Host.Press("OldPrevious");
+        Assert.Equal("Test 3", Text);
+    }
+
+    [Fact]
+    public void ResetGoesBackToTheOpeningState()
+    {
+        Host.Start(online: true);
+        Host.Press("StartWithoutIntro");
+        Player.Wait(12);
+        Host.Press("ResetApp");
+        Player.Wait(25);
+        Assert.Equal(new Vector3(1, 1, -650), Camera.main.transform.position);
+        Assert.Empty(Host.globe.markers);
+        Assert.Empty(Host.globe.lines);
+        Assert.Equal(0, Host.ui.transform.GetChild(0).childCount);
+        Assert.Null(Text);
     }
 }
