@@ -842,7 +842,7 @@ public class UIManagerCopy : MonoBehaviour
             float lon = float.Parse(dict["long"].ToString());//LONG
 
             latLonList.Add(new Vector2(lat, lon));
-            // x + 1 is the entry being fetched, so latLonList[x + 1] is its place.
+            // Next and the first download fetch entry x + 1, so latLonList[x + 1] is its place.
             AddMarker(latLonList[x + 1]);
             // The previousX field starts at -2, so previousX + 1 is -1 on the first call, and no
             // line is drawn until there is a previous point.
