@@ -51,8 +51,8 @@ public class JobTests
         // The photo after the one in view is already fetched, with its marker, line and flight.
         var places = list.Take(4).Select(e => Conversion.GetSpherePointFromLatLon(e.lat, e.lon, 0)).ToList();
         Assert.Equal(places, Host.globe.markers.Select(m => m.transform.localPosition));
-        Assert.Equal(list.Take(4).Select(e => new Vector2(e.lat, e.lon)).Zip(list.Skip(1).Take(3).Select(e => new Vector2(e.lat, e.lon))),
-            Host.globe.lines.Select(l => (l.start, l.end)));
+        var latLons = list.Take(4).Select(e => new Vector2(e.lat, e.lon)).ToList();
+        Assert.Equal(latLons.Zip(latLons.Skip(1)), Host.globe.lines.Select(l => (l.start, l.end)));
         Assert.Equal(new Vector2(list[3].lat, list[3].lon), Host.globe.lookingAt);
     }
 
