@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System;
 using System.IO;
 using System.IO.Compression;
+using System.Globalization;
 
 using System.Linq;
 using UnityEngine;
@@ -344,6 +345,9 @@ public class UIManagerCopy : MonoBehaviour
     {
         // This local previousX hides the field of the same name.
         int previousX = 0;
+        // This local latLonList hides the field too, so browsing neither reads a slideshow's places
+        // nor adds its own to them.
+        List<Vector2> latLonList = new List<Vector2>();
 
         imageNameText.text = "BROWSING " + photos2show.Length + " LOCATIONS";
         for (int i = 0; i < photos2show.Length; i++)
@@ -353,8 +357,8 @@ public class UIManagerCopy : MonoBehaviour
             // (lat, lon).
             string[] spliiiiiit2 = photos2show[i].Split(splitIdentifier2, System.StringSplitOptions.None);
 
-            float lat = float.Parse(spliiiiiit2[1]);
-            float lon = float.Parse(spliiiiiit2[0]);
+            float lat = float.Parse(spliiiiiit2[1], CultureInfo.InvariantCulture);
+            float lon = float.Parse(spliiiiiit2[0], CultureInfo.InvariantCulture);
 
             latLonList.Add(new Vector2(lat, lon));
 
@@ -741,10 +745,11 @@ public class UIManagerCopy : MonoBehaviour
 
     public void NextButton()
     {
-        // Near the end of the loaded sprites, this fetches rather than advancing.
-        if (x + 2 >= sprites.Count)
+        // Near the end of the loaded sprites, this fetches rather than advancing, when there is a
+        // list to fetch from.
+        if (x + 2 >= sprites.Count && databaseList != null)
         {
-            DownloadNextPhoto(x);
+            DownloadNextPhoto(x + 1);
         }
         else
         {
@@ -842,13 +847,14 @@ public class UIManagerCopy : MonoBehaviour
             float lon = float.Parse(dict["long"].ToString());//LONG
 
             latLonList.Add(new Vector2(lat, lon));
-            // Next and the first download fetch entry x + 1, so latLonList[x + 1] is its place.
-            AddMarker(latLonList[x + 1]);
+            // The place just added is entry i's, and the one added before it is the place before,
+            // also where an entry is fetched again.
+            AddMarker(latLonList[latLonList.Count - 1]);
             // The previousX field starts at -2, so previousX + 1 is -1 on the first call, and no
             // line is drawn until there is a previous point.
             if(previousX + 1 >= 0)
-                DrawLine(latLonList[previousX + 1], latLonList[x + 1]);
-            FlyToLocation(latLonList[x + 1]);
+                DrawLine(latLonList[latLonList.Count - 2], latLonList[latLonList.Count - 1]);
+            FlyToLocation(latLonList[latLonList.Count - 1]);
 
             // Create a storage reference from our storage service
             storage_ref.Child(dict["name"] + ".jpg").GetBytesAsync(10000000 * 10 * 10).ContinueWith((Task<byte[]> _task) =>

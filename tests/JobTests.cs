@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using Firebase;
 using UnityEngine;
@@ -13,6 +14,12 @@ public class JobTests
     static List<(string name, float lat, float lon)> List(string folder, string key) =>
         JsonDocument.Parse(File.ReadAllText(Path.Join(folder, "database.json"))).RootElement.GetProperty(key).EnumerateObject()
             .Select(e => (e.Value.GetProperty("name").GetString(), e.Value.GetProperty("lat").GetSingle(), e.Value.GetProperty("long").GetSingle())).ToList();
+
+    static Vector3 Point((string name, float lat, float lon) e) => Conversion.GetSpherePointFromLatLon(e.lat, e.lon, 0);
+
+    /// <summary>The list whose first place has that marker.</summary>
+    static List<(string name, float lat, float lon)> ListMarkedFirst(Vector3 marker) =>
+        Enumerable.Range(0, 6).Select(n => List(Host.data, "sorted" + n)).Single(l => Point(l[0]) == marker);
 
     /// <summary>The names that come into view, in turn, over that many seconds.</summary>
     static List<string> Shown(float seconds)
@@ -83,6 +90,17 @@ public class JobTests
         Assert.Equal(shown[0], Text);
         Host.Press("Next");
         Assert.Equal(shown[1], Text);
+
+        // The next button before the first advance fetches the first entry again, and the show goes
+        // on to the place of the entry after it.
+        Host.Start(online: true);
+        Host.Press("StartWithoutIntro");
+        Player.Wait(1);
+        Host.Press("NextButton");
+        Player.Wait(5);
+        var markers = Host.globe.markers.Select(m => m.transform.localPosition).ToList();
+        var list = ListMarkedFirst(markers[0]);
+        Assert.Equal(new[] { Point(list[0]), Point(list[0]), Point(list[1]) }, markers.Take(3));
     }
 
     [Fact]
@@ -156,6 +174,8 @@ public class JobTests
         Host.Start(online: false);
         Host.Press("StartWithIntro");
         Assert.Equal(new[] { "Test 1", "Test 2", "Test 3" }, Shown(65));
+        Host.Press("NextButton");
+        Assert.Equal("Test 3", Text);
     }
 
     [Fact]
@@ -170,6 +190,28 @@ public class JobTests
         Assert.Equal(places.Select(p => Conversion.GetSpherePointFromLatLon(p.x, p.y, 0)), Host.globe.markers.Select(m => m.transform.localPosition));
         Assert.Equal(places[0], Host.globe.lookingAt);
         Assert.Equal(lines, File.ReadAllLines(Path.Join(Application.persistentDataPath, "photos.txt")));
+
+        // With a comma for the decimal point, browsing while a slideshow runs marks the list's
+        // places, and the slideshow goes on to its own.
+        var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+        (comma.NumberFormat.NumberDecimalSeparator, comma.NumberFormat.NumberGroupSeparator) = (",", ".");
+        CultureInfo.DefaultThreadCurrentCulture = CultureInfo.CurrentCulture = comma;
+        try
+        {
+            Host.Start(online: true);
+            Host.Press("StartWithoutIntro");
+            Player.Wait(1);
+            Host.Press("Browse");
+            Player.Wait(5);
+            var markers = Host.globe.markers.Select(m => m.transform.localPosition).ToList();
+            Assert.Equal(places.Select(p => Conversion.GetSpherePointFromLatLon(p.x, p.y, 0)), markers.Skip(1).Take(places.Count));
+            Assert.Equal(Point(ListMarkedFirst(markers[0])[1]), markers[places.Count + 1]);
+        }
+        finally
+        {
+            CultureInfo.DefaultThreadCurrentCulture = null;
+            CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+        }
     }
 
     [Fact]
