@@ -224,7 +224,7 @@ public class UIManagerCopy : MonoBehaviour
 
     public void StartPath()
     {
-        if (internet)
+        if (databaseList != null)
             DownloadNextPhoto(0);
         Camera.main.transform.DOMove(Vector3.one, 9f);
         StartCoroutine(DeleteImages());
@@ -339,6 +339,7 @@ public class UIManagerCopy : MonoBehaviour
 
             StartCoroutine(ShowAllLocations(photos));
         }
+        www.Dispose();
     }
 
     IEnumerator ShowAllLocations(string[] photos2show)

@@ -413,7 +413,7 @@ namespace UnityEngine.Networking
     public class UnityWebRequestAsyncOperation : YieldInstruction { }
 
     /// <summary>Gets an http(s) or file:// URL for real; the request is done by the time it is yielded.</summary>
-    public class UnityWebRequest
+    public class UnityWebRequest : IDisposable
     {
         static readonly HttpClient client = new();
         readonly string url;
@@ -445,6 +445,9 @@ namespace UnityEngine.Networking
             }
             return new UnityWebRequestAsyncOperation();
         }
+
+        /// <summary>Nothing is held once the request is done.</summary>
+        public void Dispose() { }
     }
 }
 
