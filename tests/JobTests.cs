@@ -21,6 +21,17 @@ public class JobTests
     static List<(string name, float lat, float lon)> ListMarkedFirst(Vector3 marker) =>
         Enumerable.Range(0, 6).Select(n => List(Host.data, "sorted" + n)).Single(l => Point(l[0]) == marker);
 
+    /// <summary>Where the markers are after that button is pressed one second into a show and five seconds pass.</summary>
+    static List<Vector3> MarkersAfterPressInShow(string button)
+    {
+        Host.Start(online: true);
+        Host.Press("StartWithoutIntro");
+        Player.Wait(1);
+        Host.Press(button);
+        Player.Wait(5);
+        return Host.globe.markers.Select(m => m.transform.localPosition).ToList();
+    }
+
     /// <summary>The names that come into view, in turn, over that many seconds.</summary>
     static List<string> Shown(float seconds)
     {
@@ -93,12 +104,7 @@ public class JobTests
 
         // The next button before the first advance fetches the first entry again, and the show goes
         // on to the place of the entry after it.
-        Host.Start(online: true);
-        Host.Press("StartWithoutIntro");
-        Player.Wait(1);
-        Host.Press("NextButton");
-        Player.Wait(5);
-        var markers = Host.globe.markers.Select(m => m.transform.localPosition).ToList();
+        var markers = MarkersAfterPressInShow("NextButton");
         var list = ListMarkedFirst(markers[0]);
         Assert.Equal(new[] { Point(list[0]), Point(list[0]), Point(list[1]) }, markers.Take(3));
     }
@@ -187,7 +193,8 @@ public class JobTests
         var lines = File.ReadAllLines(Path.Join(Host.data, "RandomResources/ROAS_PATH.txt"));
         var places = lines.Select(l => l.Split("|!|").Select(float.Parse).ToArray()).Select(p => new Vector2(p[1], p[0])).ToList();
         Assert.Equal($"BROWSING {lines.Length} LOCATIONS", Text);
-        Assert.Equal(places.Select(p => Conversion.GetSpherePointFromLatLon(p.x, p.y, 0)), Host.globe.markers.Select(m => m.transform.localPosition));
+        var points = places.Select(p => Conversion.GetSpherePointFromLatLon(p.x, p.y, 0)).ToList();
+        Assert.Equal(points, Host.globe.markers.Select(m => m.transform.localPosition));
         Assert.Equal(places[0], Host.globe.lookingAt);
         Assert.Equal(lines, File.ReadAllLines(Path.Join(Application.persistentDataPath, "photos.txt")));
 
@@ -198,13 +205,8 @@ public class JobTests
         CultureInfo.DefaultThreadCurrentCulture = CultureInfo.CurrentCulture = comma;
         try
         {
-            Host.Start(online: true);
-            Host.Press("StartWithoutIntro");
-            Player.Wait(1);
-            Host.Press("Browse");
-            Player.Wait(5);
-            var markers = Host.globe.markers.Select(m => m.transform.localPosition).ToList();
-            Assert.Equal(places.Select(p => Conversion.GetSpherePointFromLatLon(p.x, p.y, 0)), markers.Skip(1).Take(places.Count));
+            var markers = MarkersAfterPressInShow("Browse");
+            Assert.Equal(points, markers.Skip(1).Take(places.Count));
             Assert.Equal(Point(ListMarkedFirst(markers[0])[1]), markers[places.Count + 1]);
         }
         finally
