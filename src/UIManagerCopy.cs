@@ -353,13 +353,13 @@ public class UIManagerCopy : MonoBehaviour
         imageNameText.text = "BROWSING " + photos2show.Length + " LOCATIONS";
         for (int i = 0; i < photos2show.Length; i++)
         {
-            string[] splitIdentifier2 = new string[] { "|!|" };
+            string[] splitIdentifier = new string[] { "|!|" };
             // Each line is "lon|!|lat". Field 0 is longitude and field 1 is latitude, stored as
             // (lat, lon).
-            string[] spliiiiiit2 = photos2show[i].Split(splitIdentifier2, System.StringSplitOptions.None);
+            string[] lonLat = photos2show[i].Split(splitIdentifier, System.StringSplitOptions.None);
 
-            float lat = float.Parse(spliiiiiit2[1], CultureInfo.InvariantCulture);
-            float lon = float.Parse(spliiiiiit2[0], CultureInfo.InvariantCulture);
+            float lat = float.Parse(lonLat[1], CultureInfo.InvariantCulture);
+            float lon = float.Parse(lonLat[0], CultureInfo.InvariantCulture);
 
             latLonList.Add(new Vector2(lat, lon));
 
