@@ -211,7 +211,7 @@ public class UIManagerCopy : MonoBehaviour
             slide.transform.DORotate(endRotation, 0.5f).OnComplete(() =>
             {
                 moving = false;
-                });;
+            });
         }
     }
 
@@ -292,7 +292,7 @@ public class UIManagerCopy : MonoBehaviour
                     Dictionary<string, System.Object> dict = task.Result.Value as Dictionary<string, System.Object>;
 
                     //save the data in a list
-                    databaseList = new List<System.Object>(dict.Values.ToList());
+                    databaseList = dict.Values.ToList();
 
                     // Coroutines can only be started on the main thread.
                     UnityMainThreadDispatcher.Instance().Enqueue(() =>
@@ -444,7 +444,7 @@ public class UIManagerCopy : MonoBehaviour
                     Dictionary<string, System.Object> dict = task.Result.Value as Dictionary<string, System.Object> ;
 
                     //save the data in a list
-                    databaseList = new List<System.Object>(dict.Values.ToList());
+                    databaseList = dict.Values.ToList();
 
                     // Starting the first download on the main thread, just like the orbit path.
                     UnityMainThreadDispatcher.Instance().Enqueue(() =>
@@ -654,8 +654,8 @@ public class UIManagerCopy : MonoBehaviour
 
         // Random.Range on ints excludes the upper bound, so the start is -3..2 on each axis. The
         // loop below steps forward before testing, so the first cell tried is one past the start.
-        gridIndex = (UnityEngine.Random.Range(-3, 3));
-        gridIndexY = (UnityEngine.Random.Range(-3, 3));
+        gridIndex = UnityEngine.Random.Range(-3, 3);
+        gridIndexY = UnityEngine.Random.Range(-3, 3);
         string key = "" + gridIndex + "," + gridIndexY;
 
         var count = 0;
