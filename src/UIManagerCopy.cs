@@ -77,7 +77,7 @@ public class UIManagerCopy : MonoBehaviour
     {
         sprites.Add(newSprite);
         int index = sprites.Count - 1;
-        Vector3 endPos = new Vector3(0f, 0f, 0f);
+        Vector3 endPos = Vector3.zero;
         Quaternion endRotation = Quaternion.identity;
         // A positive difference puts the slide to the right, 100 units apart per step from 450,
         // e.g. mainIndex 0 and index 3 give x = 750.
@@ -163,7 +163,7 @@ public class UIManagerCopy : MonoBehaviour
         {
             //move all the slides
 
-            Vector3 endPos = new Vector3(0f, 0f, 0f);
+            Vector3 endPos = Vector3.zero;
             Vector3 endRotation = Vector3.zero;
             int valDiff = (i - mainIndex);
 
@@ -596,7 +596,7 @@ public class UIManagerCopy : MonoBehaviour
         {
             menuOpen = false;
 
-            menu.DOSizeDelta(new Vector2(0, 0), .5f);
+            menu.DOSizeDelta(Vector2.zero, .5f);
         }
         else
         {
